@@ -32,7 +32,7 @@ namespace SYMETRO.Updater.Worker
             string updatePacketFilePath = Application.StartupPath;
 
             // Path to executable
-            string executableFilePath = updatePacketFilePath + "\\" + _executableFileName;
+            string executableFilePath = Path.Combine(updatePacketFilePath, _executableFileName);
             MessageBox.Show(executableFilePath);
 
             // Move updated executable to update packet folder
