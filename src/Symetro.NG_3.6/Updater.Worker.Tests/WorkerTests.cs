@@ -17,6 +17,12 @@ namespace SYMETRO.Updater.Worker.Tests
             return Process.Start(Path.Combine(app, "Updater.Worker.exe"), string.Join(" ", args));
         }
 
+        private static void AnswerUntilExit(Process worker)
+        {
+            while (!worker.WaitForExit(500))
+                Process.Start("xdotool", "key Return").WaitForExit();
+        }
+
         [Fact]
         public void AppliesUpdate()
         {
@@ -36,8 +42,7 @@ namespace SYMETRO.Updater.Worker.Tests
             Process.Start("chmod", "+x " + exe).WaitForExit();
 
             Process worker = StartWorker(app, pack, exe, "symetro-ng");
-            while (!worker.WaitForExit(500))
-                Process.Start("xdotool", "key Return").WaitForExit();
+            AnswerUntilExit(worker);
 
             Assert.Equal(0, worker.ExitCode);
             Assert.True(File.Exists(Path.Combine(app, "symetro-ng")));
@@ -45,6 +50,26 @@ namespace SYMETRO.Updater.Worker.Tests
             Assert.Equal("new", File.ReadAllText(Path.Combine(app, "docs", "notes.txt")));
             Assert.False(File.Exists(Path.Combine(app, "evil.txt")) || File.Exists(Path.Combine(temp, "evil.txt")));
             Assert.True(File.Exists(Path.Combine(app, "symetro-ng.started")));
+        }
+
+        [Fact]
+        public void StopsWhenExecutableIsNotReplaced()
+        {
+            string temp = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(temp);
+            string pack = Path.Combine(temp, "pack.zip");
+            using (ZipFile zip = new ZipFile())
+            {
+                zip.AddEntry("readme.txt", "new");
+                zip.Save(pack);
+            }
+
+            string app = Path.Combine(temp, "app");
+            Process worker = StartWorker(app, pack, Path.Combine(temp, "missing"), "symetro-ng");
+            AnswerUntilExit(worker);
+
+            Assert.Equal(1, worker.ExitCode);
+            Assert.False(File.Exists(Path.Combine(app, "readme.txt")));
         }
 
         [Fact]

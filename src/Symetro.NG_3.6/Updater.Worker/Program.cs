@@ -77,8 +77,10 @@ namespace SYMETRO.Updater.Worker
                     File.Delete(targetFile);
                 File.Move(sourceFile, targetFile);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show(ex.Message);
+                Environment.Exit(1);
             }
         }
 
