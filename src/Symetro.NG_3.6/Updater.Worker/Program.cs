@@ -87,7 +87,7 @@ namespace SYMETRO.Updater.Worker
         private static void UnzipPack(string unpackFile, string targetDirectory)
         {
             Zip zipUnPacker = new Zip();
-            zipUnPacker.Upzip(unpackFile, targetDirectory, true);
+            zipUnPacker.Unzip(unpackFile, targetDirectory, true);
         }
     }
 }

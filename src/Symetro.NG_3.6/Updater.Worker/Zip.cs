@@ -6,7 +6,7 @@ namespace SYMETRO.Updater.Worker
 {
     class Zip
     {
-        public void Upzip(string zipFile, string targetDirectory, bool overwrite)
+        public void Unzip(string zipFile, string targetDirectory, bool overwrite)
         {
             using (ZipFile zip = ZipFile.Read(zipFile))
             {
