@@ -29,10 +29,10 @@ namespace SYMETRO.Updater.Worker
             MessageBox.Show(_executableFileName);
 
             // Path where executable and all packed files located
-            string updatePacketFilePath = Application.StartupPath;
+            string updatePacketFolderPath = Application.StartupPath;
 
             // Path to executable
-            string executableFilePath = Path.Combine(updatePacketFilePath, _executableFileName);
+            string executableFilePath = Path.Combine(updatePacketFolderPath, _executableFileName);
             MessageBox.Show(executableFilePath);
 
             // Move updated executable to update packet folder
@@ -40,7 +40,7 @@ namespace SYMETRO.Updater.Worker
             ReplaceExecutable(_executableFileTempPath, executableFilePath);
 
             // Unpack all packed files to the update packet folder
-            UnzipPack(_updateFilesTempPath, updatePacketFilePath);
+            UnzipPack(_updateFilesTempPath, updatePacketFolderPath);
 
             // Restart new version
             ProcessStartInfo procStartInfo = new ProcessStartInfo
